@@ -76,6 +76,7 @@ namespace IDEA.Processors.IntelHex
         public ParsedIntelRecord ProcessBlock(int blockSize)
         {
             var blockElements = 0;
+            _notFFcount = 0;
             var block = new ParsedIntelRecord { Address = -1, IsFFrecord = true, };
 
             for (int i = Index; i < Memory.Cells.Count; i++)
@@ -105,6 +106,7 @@ namespace IDEA.Processors.IntelHex
             IsFinished = true;
 
             block.Address = Index;
+            block.IsFFrecord = _notFFcount == 0;
             return block;
         }
 
@@ -134,5 +136,7 @@ namespace IDEA.Processors.IntelHex
         public int Address { get; set; }
         public byte[] Bytes { get; set; }
         public int CheckSum { get; set; }
+
+        public override string ToString() => $"IntelHexRecord : {RecordType} Address: {Address:X4} ByteCount: {ByteCount:X2} CheckSum: {CheckSum:X2}";
     }
 }

@@ -295,9 +295,9 @@ namespace IDEA.Processors.SREC
             var startPos = offsetInChars + dataPosOffsetInChars;
             var bytesToWrite = new byte[writableLine.Payload.Count * 2];
 
-            // A patch is never split across records. It must fit in this line's text or the whole
-            // load throws.
-            if ((bytesToWrite.Length + startPos) > lineData.Length) {
+            // A patch is never split across records. It must fit in this record's data, which ends
+            // before the two checksum chars, or the whole load throws.
+            if ((bytesToWrite.Length + startPos) > lineData.Length - 2) {
                 throw new InvalidOperationException(
                     $"Offset '{offsetInChars}' + data to write '{bytesToWrite.Length}' in SREC data at address '0x{address:X8}' is greater than its length '{lineData.Length}'");
             }
@@ -327,9 +327,10 @@ namespace IDEA.Processors.SREC
         private void GetDataContentInLine(byte[] lineData, int address, int dataSizeInChars, byte dataPosOffsetInChars)
         {
             var i = 0;
-            // Buffer offsets are relative to StartAddress, and each byte takes two hex chars.
+            // Buffer offsets are relative to StartAddress, and each byte takes two hex chars. The
+            // copy stops at the window's end.
             var bufferPos = address - StartAddress;
-            while (i < dataSizeInChars) {
+            while (i < dataSizeInChars && bufferPos < BlockSize) {
                 var HighNibble = (byte)lineData[dataPosOffsetInChars + i].AsciiToHex();
                 var LowNibble = (byte)lineData[dataPosOffsetInChars + i + 1].AsciiToHex();
                 SrecData[bufferPos++] = Utilities.Utilities.Byte.ByteUtilities.MakeByte(HighNibble, LowNibble);
