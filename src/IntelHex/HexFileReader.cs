@@ -35,10 +35,12 @@ public class HexFileReader
             switch (record.RecordType)
             {
                 case RecordType.Data:
+                    var end = baseAddress + record.Address + bytes.Length;
+                    record.Assert(r => _memSize <= 0 || bytes.Length == 0 || end <= _memSize, $"Data bytes up to 0x{end:X8} lie past the memory size 0x{_memSize:X8}");
+
                     for (var i = 0; i < bytes.Length; i++)
                     {
                         var address = baseAddress + record.Address + i;
-                        record.Assert(r => _memSize <= 0 || address < _memSize, $"Data byte at 0x{address:X8} lies past the memory size 0x{_memSize:X8}");
 
                         while (memory.Cells.Count <= address)
                             memory.Cells.Add(new MemoryCell(memory.Cells.Count) { Value = 0xFF });
