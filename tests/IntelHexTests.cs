@@ -38,6 +38,12 @@ public class IntelHexTests
         var processor = new IntelHexProcessor(path, 32);
         Assert.Equal(data, processor.RawPayload.Take(18));
         Assert.Equal(32, processor.RawPayload.Count);
+        processor.ParseFile(path);
+        Assert.Equal(32, processor.RawPayload.Count);
+
+        var large = Enumerable.Range(0, 0x10010).Select(x => (byte)x).ToArray();
+        new SimpleHexFileWriter().GenerateFile(large, path);
+        Assert.Equal(large, new IntelHexProcessor(path).RawPayload);
 
         Assert.Throws<ArgumentException>(() => new SimpleHexFileWriter().GenerateFile(data, " "));
         Assert.Throws<InvalidOperationException>(() => new SimpleHexFileWriter().GenerateFile(Array.Empty<byte>(), path));

@@ -63,6 +63,8 @@ public class SRECTests
         processor.WriteFile(path, 0x1010, 0x10);
 
         Assert.Equal(new[] { Lines[0], Lines[2], Lines[3] }, File.ReadAllLines(path));
+        processor.WriteFile(path, 0x1008, 0x10);
+        Assert.Equal(Lines, File.ReadAllLines(path));
     }
 
     [Fact]
@@ -88,10 +90,26 @@ public class SRECTests
     }
 
     [Fact]
-    public void ProcessFile_WindowEndingInsideRecordCopiesUpToItsEnd()
+    public void ProcessFile_WindowInsideRecordsCopiesOnlyItsBytes()
     {
         var processor = Load(Lines, 0x1000, 0x18);
+        var shifted = Load(Lines, 0x1008, 0x10, new List<SRECLine> { new SRECLine(0x100A, 0xEE) });
 
         Assert.Equal(276, processor.GetSum());
+        shifted.ReadAddress(0x1008, 4, out var data);
+        Assert.Equal(new byte[] { 0x08, 0x09, 0xEE, 0x0B }, data);
+    }
+
+    [Fact]
+    public void ProcessFile_CountRecordIsNeitherDataNorCut()
+    {
+        var lines = new[] { Lines[0], "S1070000AABBCCDDEA", "S5030001FB", Lines[3] };
+        var processor = Load(lines, patches: new List<SRECLine> { new SRECLine(0x0000, 0x11) });
+        var path = Path.GetTempFileName();
+
+        processor.WriteFile(path, 0, 4);
+
+        Assert.Equal("S5030001FB", processor.SRECLines[2]);
+        Assert.Equal(new[] { lines[0], "S107000011BBCCDD83", lines[3] }, File.ReadAllLines(path));
     }
 }

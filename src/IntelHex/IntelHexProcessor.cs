@@ -111,12 +111,15 @@ namespace IDEA.Processors.IntelHex
         }
 
         /// <summary>
-        /// Reset also sets Index back to 0, so ProcessBlock restarts from the first cell. Each cell
-        /// is written to its own index, so parallel copying keeps cell order.
+        /// Reset also sets Index back to 0, so ProcessBlock restarts from the first cell; the
+        /// memory size is kept for the next ParseFile. Each cell is written to its own index, so
+        /// parallel copying keeps cell order.
         /// </summary>
         public void ExtractPayloadBytes()
         {
+            var memorySize = _memorySize;
             Reset();
+            _memorySize = memorySize;
 
             var arrTest = new byte[Memory.Cells.Count];
 

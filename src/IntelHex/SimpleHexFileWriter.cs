@@ -7,7 +7,7 @@ namespace IDEA.Processors.IntelHex;
 
 public class SimpleHexFileWriter
 {
-    private enum HexRecordType : byte { Data = 0x00, EOF = 0x01 }
+    private enum HexRecordType : byte { Data = 0x00, EOF = 0x01, ExtendedLinearAddress = 0x04 }
     public const int DefaultByteCount = 16;
 
     public int ByteCount { get; }
@@ -30,13 +30,19 @@ public class SimpleHexFileWriter
         if (data == null || data.Length == 0) throw new InvalidOperationException("Data array is empty.");
         var chunks = data.Split(ByteCount);
         StringBuilder atom = new StringBuilder();
-        // Only 16-bit addresses are written and no extended-address records are emitted, so
-        // offsets past 0xFFFF wrap to zero.
-        short address = 0x000;
+        // Each line holds a 16-bit address; an extended linear address record gives the upper
+        // 16 bits whenever they change, so data past 0xFFFF keeps its offset.
+        var address = 0x000;
+        var upperAddress = 0;
         foreach (var i in chunks)
         {
-            AddDataline(atom, i, address);
-            address += (short)i.Length;
+            if ((address >> 16) != upperAddress)
+            {
+                upperAddress = address >> 16;
+                AddHexLine(atom, new[] { (byte)(upperAddress >> 8), (byte)upperAddress }, 0, HexRecordType.ExtendedLinearAddress);
+            }
+            AddDataline(atom, i, (short)address);
+            address += i.Length;
         }
         AddEOFline(atom);
 

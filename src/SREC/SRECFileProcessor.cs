@@ -139,14 +139,13 @@ namespace IDEA.Processors.SREC
             // below then drops the unused slots.
             var inAddressRangeLines = Enumerable.Repeat(string.Empty, SRECLines.Count).ToList();
             Parallel.For(0, SRECLines.Count, (i, state) => {
-                if (!TryGetPositionProperties(SRECLines[i], out var address, out var recordType)) {
+                if (!TryGetPositionProperties(SRECLines[i], out var address, out var recordType, out var dataSize)) {
                     throw new InvalidOperationException($"Could not get a valid record type and address for line \"{SRECLines[i]}\", index: {i}.");
                 }
 
-                // Only a record's start address is compared. A record starting before startAddress
-                // is left out even if it overlaps the range. One starting inside the range is kept
-                // whole.
-                if (IsHeaderOrStartExecutionRecordType(recordType) || IsBelowAddressRange(address, startAddress)) {
+                // A record whose data overlaps the range is kept whole, even where it starts before
+                // startAddress or ends past the range.
+                if (IsHeaderOrStartExecutionRecordType(recordType) || IsCountRecordType(recordType) || IsBelowAddressRange(address + dataSize - 1, startAddress)) {
                     return;
                 }
 
@@ -226,21 +225,21 @@ namespace IDEA.Processors.SREC
         #endregion
 
         /// <summary>
-        /// Header and start-execution records are left as they are. Records whose start address
-        /// lies outside the window are neither patched nor buffered.
+        /// Header, count and start-execution records are left as they are. Records whose data lies
+        /// wholly outside the window are neither patched nor buffered.
         /// </summary>
         private void ProcessLine(ref string srecLine, List<SRECLine> writableLines)
         {
             var lineData = GetBytes(srecLine);
             GetRecordAndSize(lineData, out var recordType, out var size);
 
-            if (IsHeaderOrStartExecutionRecordType(recordType)) {
+            if (IsHeaderOrStartExecutionRecordType(recordType) || IsCountRecordType(recordType)) {
                 return;
             }
 
             GetAddressData(lineData, recordType, out var address, out var addressBytes);
 
-            if (!IsWithinOperationRange(address)) {
+            if (!IsWithinOperationRange(address) && !IsWithinAddressRange(StartAddress, address, GetDataSizeInBytes(size, addressBytes))) {
                 return;
             }
 
@@ -326,10 +325,11 @@ namespace IDEA.Processors.SREC
 
         private void GetDataContentInLine(byte[] lineData, int address, int dataSizeInChars, byte dataPosOffsetInChars)
         {
-            var i = 0;
-            // Buffer offsets are relative to StartAddress, and each byte takes two hex chars. The
-            // copy stops at the window's end.
-            var bufferPos = address - StartAddress;
+            // Buffer offsets are relative to StartAddress, and each byte takes two hex chars. A
+            // record that starts before the window is copied from the window's start, and the copy
+            // stops at the window's end.
+            var i = Math.Max(StartAddress - address, 0) * 2;
+            var bufferPos = address - StartAddress + i / 2;
             while (i < dataSizeInChars && bufferPos < BlockSize) {
                 var HighNibble = (byte)lineData[dataPosOffsetInChars + i].AsciiToHex();
                 var LowNibble = (byte)lineData[dataPosOffsetInChars + i + 1].AsciiToHex();
@@ -342,15 +342,17 @@ namespace IDEA.Processors.SREC
         /// <summary>
         /// Same parsing as elsewhere, but a malformed line yields false instead of an exception.
         /// </summary>
-        private static bool TryGetPositionProperties(string line, out int address, out byte recordType)
+        private static bool TryGetPositionProperties(string line, out int address, out byte recordType, out int dataSize)
         {
             address = 0;
             recordType = 0;
+            dataSize = 0;
 
             try {
                 var bytes = System.Text.Encoding.Default.GetBytes(line);
-                GetRecordAndSize(bytes, out recordType, out var _);
-                GetAddressData(bytes, recordType, out address, out var _);
+                GetRecordAndSize(bytes, out recordType, out var size);
+                GetAddressData(bytes, recordType, out address, out var addressBytes);
+                dataSize = GetDataSizeInBytes(size, addressBytes);
                 return true;
             } catch (Exception) {
                 return false;
@@ -489,6 +491,8 @@ namespace IDEA.Processors.SREC
         private static bool IsHeaderRecordType(byte recordType) => recordType == 0;
 
         private static bool IsStartExecutionRecordType(byte recordType) => 7 <= recordType && recordType <= 9;
+
+        private static bool IsCountRecordType(byte recordType) => recordType == 5 || recordType == 6;
 
         /// <summary>
         /// Char positions match byte positions only while lines are plain ASCII hex text.
