@@ -239,11 +239,12 @@ namespace IDEA.Processors.SREC
 
             GetAddressData(lineData, recordType, out var address, out var addressBytes);
 
-            if (!IsWithinOperationRange(address) && !IsWithinAddressRange(StartAddress, address, GetDataSizeInBytes(size, addressBytes))) {
+            var dataSizeInBytes = GetDataSizeInBytes(size, addressBytes);
+
+            if (!IsWithinOperationRange(address) && !IsWithinAddressRange(StartAddress, address, dataSizeInBytes)) {
                 return;
             }
 
-            var dataSizeInBytes = GetDataSizeInBytes(size, addressBytes);
             var dataPositionOffsetInChars = GetDataPositionOffsetInChars(addressBytes);
             var isValidLine = false;
 
