@@ -29,24 +29,24 @@ public class SimpleHexFileWriter
         if (string.IsNullOrWhiteSpace(path)) { throw new ArgumentException($"'{nameof(path)}' cannot be null or whitespace.", nameof(path)); }
         if (data == null || data.Length == 0) throw new InvalidOperationException("Data array is empty.");
         var chunks = data.Split(ByteCount);
-        StringBuilder atom = new StringBuilder();
+        StringBuilder fileContent = new StringBuilder();
         // Each line holds a 16-bit address; an extended linear address record gives the upper
         // 16 bits whenever they change, so data past 0xFFFF keeps its offset.
-        var address = 0x000;
+        var address = 0;
         var upperAddress = 0;
-        foreach (var i in chunks)
+        foreach (var chunk in chunks)
         {
             if ((address >> 16) != upperAddress)
             {
                 upperAddress = address >> 16;
-                AddHexLine(atom, new[] { (byte)(upperAddress >> 8), (byte)upperAddress }, 0, HexRecordType.ExtendedLinearAddress);
+                AddHexLine(fileContent, new[] { (byte)(upperAddress >> 8), (byte)upperAddress }, 0, HexRecordType.ExtendedLinearAddress);
             }
-            AddDataline(atom, i, (short)address);
-            address += i.Length;
+            AddDataline(fileContent, chunk, (short)address);
+            address += chunk.Length;
         }
-        AddEOFline(atom);
+        AddEOFline(fileContent);
 
-        File.WriteAllText(path, atom.ToString());
+        File.WriteAllText(path, fileContent.ToString());
     }
 
 
