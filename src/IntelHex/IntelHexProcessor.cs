@@ -121,14 +121,14 @@ namespace IDEA.Processors.IntelHex
             Reset();
             _memorySize = memorySize;
 
-            var arrTest = new byte[Memory.Cells.Count];
+            var payload = new byte[Memory.Cells.Count];
 
             Parallel.ForEach(Memory.Cells, (cell, state, index) =>
             {
-                arrTest[index] = cell.Value;
+                payload[index] = cell.Value;
             });
 
-            RawPayload = new List<byte>(arrTest);
+            RawPayload = new List<byte>(payload);
         }
     }
 
