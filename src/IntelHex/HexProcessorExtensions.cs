@@ -1,4 +1,3 @@
-using IDEA.Processors;
 using System;
 using System.IO;
 using System.Linq;
@@ -13,8 +12,7 @@ namespace IDEA.Processors.IntelHex
         /// </summary>
         public static void Assert(this IntelHexRecord record, Func<IntelHexRecord, bool> predicate, string message)
         {
-            var result = predicate(record);
-            if (result == false)
+            if (!predicate(record))
                 throw new IOException($"{message} -- record {record}");
         }
 
