@@ -246,7 +246,7 @@ namespace IDEA.Processors.SREC
             }
 
             var dataPositionOffsetInChars = GetDataPositionOffsetInChars(addressBytes);
-            var isValidLine = false;
+            var isPatched = false;
 
             // A patch applies when its start address falls inside this record's data. Several
             // patches may hit one line, and each overwrites in turn.
@@ -257,11 +257,11 @@ namespace IDEA.Processors.SREC
                     }
 
                     ApplyWritableLineContent(lineData, address, dataPositionOffsetInChars, writableLine);
-                    isValidLine = true;
+                    isPatched = true;
                 }
             }
 
-            if (isValidLine) {
+            if (isPatched) {
                 // The checksum is rebuilt only for patched lines, so untouched lines keep their
                 // original text byte for byte.
                 UpdateChecksum(lineData, size, address, dataPositionOffsetInChars);
@@ -290,8 +290,8 @@ namespace IDEA.Processors.SREC
         {
             // Example: S1 record at 0x1000, patch at 0x1004. The offset is 4 bytes = 8 chars, so
             // writing starts at char 16.
-            var baseAddress = writableLine.Address - address;
-            var offsetInChars = baseAddress * 2;
+            var offsetInBytes = writableLine.Address - address;
+            var offsetInChars = offsetInBytes * 2;
             var startPos = offsetInChars + dataPosOffsetInChars;
             var bytesToWrite = new byte[writableLine.Payload.Count * 2];
 
@@ -303,11 +303,11 @@ namespace IDEA.Processors.SREC
             }
 
             for (var i = 0; i < writableLine.Payload.Count; i++) {
-                Utilities.Utilities.Byte.ByteUtilities.SeparateByte(writableLine.Payload[i], out var HighNibble,
-                    out var LowNibble);
+                Utilities.Utilities.Byte.ByteUtilities.SeparateByte(writableLine.Payload[i], out var highNibble,
+                    out var lowNibble);
 
-                bytesToWrite[i * 2] = HighNibble.HextoAscii();
-                bytesToWrite[i * 2 + 1] = LowNibble.HextoAscii();
+                bytesToWrite[i * 2] = highNibble.HextoAscii();
+                bytesToWrite[i * 2 + 1] = lowNibble.HextoAscii();
             }
 
             Array.Copy(bytesToWrite, 0, lineData, startPos, bytesToWrite.Length);
@@ -332,9 +332,9 @@ namespace IDEA.Processors.SREC
             var i = Math.Max(StartAddress - address, 0) * 2;
             var bufferPos = address - StartAddress + i / 2;
             while (i < dataSizeInChars && bufferPos < BlockSize) {
-                var HighNibble = (byte)lineData[dataPosOffsetInChars + i].AsciiToHex();
-                var LowNibble = (byte)lineData[dataPosOffsetInChars + i + 1].AsciiToHex();
-                SrecData[bufferPos++] = Utilities.Utilities.Byte.ByteUtilities.MakeByte(HighNibble, LowNibble);
+                var highNibble = lineData[dataPosOffsetInChars + i].AsciiToHex();
+                var lowNibble = lineData[dataPosOffsetInChars + i + 1].AsciiToHex();
+                SrecData[bufferPos++] = Utilities.Utilities.Byte.ByteUtilities.MakeByte(highNibble, lowNibble);
 
                 i += 2;
             }
