@@ -86,10 +86,10 @@ namespace IDEA.Processors.SREC
                 // unknown record type throws here.
                 foreach (var srecLine in srecLines) {
                     var bytesToProcess = GetBytes(srecLine);
-                    GetRecordAndSize(bytesToProcess, out var recordType, out var lineSize);
+                    GetRecordAndSize(bytesToProcess, out var recordType, out _);
 
                     if (recordType >= 1 && recordType <= 3) {
-                        GetAddressData(bytesToProcess, recordType, out var address, out var _);
+                        GetAddressData(bytesToProcess, recordType, out var address, out _);
                         StartAddress = address;
                         break;
                     }
@@ -432,7 +432,7 @@ namespace IDEA.Processors.SREC
         {
             var sum = size;
 
-            for (var i = dataOffsetInChars; i < lineData.Length - (2 * 1); i += 2) { // 2 chars from checksum value
+            for (var i = dataOffsetInChars; i < lineData.Length - 2; i += 2) { // 2 chars from checksum value
                 sum += Utilities.Utilities.Byte.ByteUtilities.MakeByte(lineData[i].AsciiToHex(), lineData[i + 1].AsciiToHex());
             }
 
@@ -455,7 +455,7 @@ namespace IDEA.Processors.SREC
         {
             var lines = new List<string>();
 
-            GetRecordAndSize(GetBytes(SRECLines.First()), out var recordType, out var lineSize);
+            GetRecordAndSize(GetBytes(SRECLines.First()), out var recordType, out _);
             if (IsHeaderRecordType(recordType)) {
                 lines.Add(SRECLines.First());
             }
@@ -508,7 +508,7 @@ namespace IDEA.Processors.SREC
         /// </summary>
         private void ValidateBoundaryRecordTypes(string[] srecLines, bool throwOnError)
         {
-            GetRecordAndSize(GetBytes(srecLines.First()), out var headerRecord, out var lineSize0);
+            GetRecordAndSize(GetBytes(srecLines.First()), out var headerRecord, out _);
 
             if (!IsHeaderRecordType(headerRecord)) {
                 Log.Error("File '{Filename}' is not a valid SREC file. First record type ({InitialRecordType}) is not a header record type (S0).", Filename, headerRecord);
@@ -517,7 +517,7 @@ namespace IDEA.Processors.SREC
                 }
             }
 
-            GetRecordAndSize(GetBytes(srecLines.Last()), out var executionRecordType, out var lineSize);
+            GetRecordAndSize(GetBytes(srecLines.Last()), out var executionRecordType, out _);
 
             if (!IsStartExecutionRecordType(executionRecordType)) {
                 Log.Error("File '{Filename}' is not a valid SREC file. Last record type ({LastRecordType}) is not a start execution record type (S7, S8, S9).", Filename, executionRecordType);
