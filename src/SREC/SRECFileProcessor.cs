@@ -330,7 +330,7 @@ namespace IDEA.Processors.SREC
             // record that starts before the window is copied from the window's start, and the copy
             // stops at the window's end.
             var i = Math.Max(StartAddress - address, 0) * 2;
-            var bufferPos = address - StartAddress + i / 2;
+            var bufferPos = Math.Max(address - StartAddress, 0);
             while (i < dataSizeInChars && bufferPos < BlockSize) {
                 var highNibble = lineData[dataPosOffsetInChars + i].AsciiToHex();
                 var lowNibble = lineData[dataPosOffsetInChars + i + 1].AsciiToHex();
